@@ -4,18 +4,14 @@ using System.Security;
 using System.Security.Permissions;
 using System.CodeDom.Compiler;
 
-using StateMachine = Infragistics.Documents.Parsing.LanguageParserStateMachine;
 using TerminalSymbol = Infragistics.Documents.Parsing.TerminalSymbol;
 using TerminalFlags = Infragistics.Documents.Parsing.TerminalFlags;
 using NonTerminalSymbol = Infragistics.Documents.Parsing.NonTerminalSymbol;
 using SymbolCollection = Infragistics.Documents.Parsing.SymbolCollection;
 using TerminalSymbolCollection = Infragistics.Documents.Parsing.TerminalSymbolCollection;
 using NonTerminalSymbolCollection = Infragistics.Documents.Parsing.NonTerminalSymbolCollection;
-using NonTerminalTransitionTable = Infragistics.Documents.Parsing.NonTerminalTransitionTable;
 using Grammar = Infragistics.Documents.Parsing.Grammar;
 using LanguageBase = Infragistics.Documents.Parsing.LanguageBase;
-using CharacterSet = Infragistics.Documents.Parsing.CharacterSet;
-using ItemSetCollection = Infragistics.Documents.Parsing.ItemSetCollection;
 
 namespace Infragistics.Documents.Parsing
 {

@@ -1,4 +1,3 @@
-using Infragistics.Collections;
 using System.CodeDom.Compiler;
 using System.Diagnostics.CodeAnalysis;
 

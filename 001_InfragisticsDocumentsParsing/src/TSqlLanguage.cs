@@ -1,6 +1,5 @@
 // ReSharper disable RedundantUsingDirective
 
-using Infragistics.Documents.Parsing.Utilities;
 using System.CodeDom.Compiler;
 using System.Windows;
 
