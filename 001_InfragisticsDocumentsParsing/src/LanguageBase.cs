@@ -59,26 +59,32 @@ namespace Infragistics.Documents.Parsing
 		/// </summary>
 		/// <remarks>
 		/// Selects the first candidate that has a child whose symbol has <see cref="NonTerminalSymbol.HasPriority"/> set, else the first,
-		/// and writes a warning unless the symbol has <see cref="NonTerminalSymbol.SuppressAmbiguityWarnings"/> set.
+		/// and writes a warning unless the symbol, or a child of the selected candidate, has <see cref="NonTerminalSymbol.SuppressAmbiguityWarnings"/> set.
 		/// </remarks>
 		/// <param name="context">The ambiguity and its candidate derivations.</param>
 		protected internal virtual void OnGlobalAmbiguityDetected(GlobalAmbiguityContext context)
 		{
-			context.SelectedCandidateIndex = 0;
-			for (int i = 0; i < context.Candidates.Count && context.SelectedCandidateIndex == 0; i++)
+			// Walk the candidates backwards, so that the first one with a priority child is selected last.
+			int selected = 0;
+			for (int i = context.Candidates.Count - 1; i >= 0; i--)
 			{
 				foreach (Symbol child in context.Candidates[i])
 				{
 					NonTerminalSymbol nonTerminal = child as NonTerminalSymbol;
 					if (nonTerminal != null && nonTerminal.HasPriority)
-					{
-						context.SelectedCandidateIndex = i;
-						break;
-					}
+						selected = i;
 				}
 			}
 
-			if (!context.Symbol.SuppressAmbiguityWarnings)
+			context.SelectedCandidateIndex = selected;
+			bool suppressWarning = context.Symbol.SuppressAmbiguityWarnings;
+			foreach (Symbol child in context.Candidates[selected])
+			{
+				NonTerminalSymbol nonTerminal = child as NonTerminalSymbol;
+				suppressWarning |= nonTerminal != null && nonTerminal.SuppressAmbiguityWarnings;
+			}
+
+			if (!suppressWarning)
 				Trace.TraceWarning(SR.GetString("Parser_AmbiguityWarning", context.Symbol.Name, context.Start, context.Length, context.Candidates.Count, context.SelectedCandidateIndex));
 		}
 

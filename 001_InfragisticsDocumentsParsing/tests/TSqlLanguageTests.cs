@@ -127,6 +127,15 @@ namespace Infragistics.Documents.Parsing.Tests
 		}
 
 		[Fact]
+		public void ElseBindsToTheInnerIf()
+		{
+			SyntaxNode outer = TSqlLanguage.Instance.Parse("IF 1 = 1 IF 2 = 2 SELECT 1 ELSE SELECT 2").RootNode.Children.Single().Children.Single();
+
+			Assert.DoesNotContain(outer.Children, node => node.Symbol.Name == "ElseClause");
+			Assert.Contains(outer.Children.Last().Children, node => node.Symbol.Name == "ElseClause");
+		}
+
+		[Fact]
 		public void SelectedCandidateBuildsTheTree()
 		{
 			CustomLanguage language = new CustomLanguage(TSqlLanguage.Instance.Grammar);
