@@ -80,8 +80,7 @@ namespace Infragistics.Documents.Parsing
 		/// <param name="body">The ids of the symbols that the production derives, in order.</param>
 		public void AddProduction(int id, int headId, int[] body)
 		{
-			this._productionDefinitions.Add(new int[] { id, headId });
-			this._productionBodies.Add(body);
+			this._productionDefinitions.Add((id, headId, body));
 		}
 
 		/// <summary>
@@ -125,18 +124,17 @@ namespace Infragistics.Documents.Parsing
 				if (this._lexer != null)
 					return;
 
-				for (int i = 0; i < this._productionDefinitions.Count; i++)
+				foreach ((int Id, int HeadId, int[] Body) definition in this._productionDefinitions)
 				{
-					int[] bodyIds = this._productionBodies[i];
-					Symbol[] body = new Symbol[bodyIds.Length];
-					for (int j = 0; j < bodyIds.Length; j++)
-						body[j] = this.GetBoundSymbol(this._productionDefinitions[i][0], bodyIds[j]);
+					Symbol[] body = new Symbol[definition.Body.Length];
+					for (int j = 0; j < body.Length; j++)
+						body[j] = this.GetBoundSymbol(definition.Id, definition.Body[j]);
 
-					NonTerminalSymbol head = this.GetBoundSymbol(this._productionDefinitions[i][0], this._productionDefinitions[i][1]) as NonTerminalSymbol;
+					NonTerminalSymbol head = this.GetBoundSymbol(definition.Id, definition.HeadId) as NonTerminalSymbol;
 					if (head == null)
-						throw new InvalidOperationException(SR.GetString("Grammar_InvalidProductionHead", this._productionDefinitions[i][0]));
+						throw new InvalidOperationException(SR.GetString("Grammar_InvalidProductionHead", definition.Id));
 
-					Production production = new Production(this._productionDefinitions[i][0], head, body);
+					Production production = new Production(definition.Id, head, body);
 					this._productions.Add(production);
 					head.Productions.Add(production);
 				}
@@ -216,8 +214,7 @@ namespace Infragistics.Documents.Parsing
 		private readonly TerminalSymbolCollection _terminalSymbols;
 		private readonly NonTerminalSymbolCollection _nonTerminalSymbols;
 		private readonly List<Symbol> _symbolsById = new List<Symbol>();
-		private readonly List<int[]> _productionDefinitions = new List<int[]>();
-		private readonly List<int[]> _productionBodies = new List<int[]>();
+		private readonly List<(int Id, int HeadId, int[] Body)> _productionDefinitions = new List<(int Id, int HeadId, int[] Body)>();
 		private readonly List<Production> _productions = new List<Production>();
 		private int _startSymbolResolvedId = -1;
 		private Lexer _lexer;

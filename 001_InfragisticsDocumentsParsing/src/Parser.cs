@@ -77,6 +77,11 @@ namespace Infragistics.Documents.Parsing
 			return ((long)symbol.Id << 32) | (uint)position;
 		}
 
+		private static long GetKey(Symbol symbol, int start, int end)
+		{
+			return GetKey(symbol, start) ^ ((long)end << 48);
+		}
+
 		private void Add(EarleySet set, Production production, int dot, int origin)
 		{
 			if (set.Keys.Add(GetKey(production, dot, origin)))
@@ -154,11 +159,16 @@ namespace Infragistics.Documents.Parsing
 		private static Symbol GetRecoverableSymbol(EarleyItem item)
 		{
 			Symbol next = item.Next;
-			if (next == null || item.Dot == 0 || item.Production.Head.IsErrorRecoverySuppressed(next))
-				return null;
+			return next != null && item.Dot > 0 && IsRecoverable(item.Production.Head, next) ? next : null;
+		}
 
-			TerminalSymbol terminal = next as TerminalSymbol;
-			return terminal != null && (terminal.Flags & TerminalFlags.EndOfStream) != 0 ? null : next;
+		/// <summary>
+		/// Returns whether error recovery may name or assume the symbol within the head: it is neither suppressed there nor the end of the text.
+		/// </summary>
+		private static bool IsRecoverable(NonTerminalSymbol head, Symbol symbol)
+		{
+			TerminalSymbol terminal = symbol as TerminalSymbol;
+			return !head.IsErrorRecoverySuppressed(symbol) && (terminal == null || (terminal.Flags & TerminalFlags.EndOfStream) == 0);
 		}
 
 		private void ReportError(int position, Token token)
@@ -284,7 +294,7 @@ namespace Infragistics.Documents.Parsing
 				if (symbol.IsNullable)
 					continue;
 
-				if (production.Head.IsErrorRecoverySuppressed(symbol) || (nonTerminal == null && (((TerminalSymbol)symbol).Flags & TerminalFlags.EndOfStream) != 0))
+				if (!IsRecoverable(production.Head, symbol))
 					return Infinite;
 
 				cost++;
@@ -316,7 +326,7 @@ namespace Infragistics.Documents.Parsing
 
 		private List<SyntaxNode> BuildChildren(NonTerminalSymbol symbol, int start, int end)
 		{
-			long key = GetKey(symbol, start) ^ ((long)end << 48);
+			long key = GetKey(symbol, start, end);
 			this._nodesInProgress.Add(key);
 
 			List<List<Child>> candidates = new List<List<Child>>();
@@ -327,7 +337,7 @@ namespace Infragistics.Documents.Parsing
 
 				foreach (List<Child> candidate in this.GetDerivations(production, production.Body.Length, start, end))
 				{
-					if (!candidate.Exists(child => child.Symbol is NonTerminalSymbol && !child.IsMissing && this._nodesInProgress.Contains(GetKey(child.Symbol, child.Start) ^ ((long)child.End << 48))))
+					if (!candidate.Exists(child => child.Symbol is NonTerminalSymbol && !child.IsMissing && this._nodesInProgress.Contains(GetKey(child.Symbol, child.Start, child.End))))
 						candidates.Add(candidate);
 				}
 			}
@@ -339,7 +349,7 @@ namespace Infragistics.Documents.Parsing
 				foreach (List<Child> candidate in candidates)
 					symbols.Add(new ReadOnlyCollection<Symbol>(candidate.ConvertAll(child => child.Symbol)));
 
-				GlobalAmbiguityContext context = new GlobalAmbiguityContext(symbol, this.GetOffset(start), this.GetOffset(end, start) - this.GetOffset(start), symbols);
+				GlobalAmbiguityContext context = new GlobalAmbiguityContext(symbol, this.GetOffset(start), this.GetLength(start, end), symbols);
 				this._language.OnGlobalAmbiguityDetected(context);
 				selected = context.SelectedCandidateIndex;
 			}
@@ -390,47 +400,42 @@ namespace Infragistics.Documents.Parsing
 			}
 
 			Symbol symbol = production.Body[dot - 1];
-			long previous = GetKey(production, dot - 1, start);
-			if (this._missingSymbols.Contains(GetKey(symbol, end)) && this._sets[end].Keys.Contains(previous))
-			{
-				foreach (List<Child> derivation in this.GetDerivations(production, dot - 1, start, end))
-				{
-					derivation.Add(new Child(symbol, end, end, true));
-					yield return derivation;
-				}
-			}
+			List<Child> lastChildren = new List<Child>();
+			if (this._missingSymbols.Contains(GetKey(symbol, end)))
+				lastChildren.Add(new Child(symbol, end, end, true));
 
 			List<int> origins;
 			if (symbol is TerminalSymbol)
 			{
-				if (end > start && this._tokens[end - 1].Symbol == symbol && this._sets[end - 1].Keys.Contains(previous))
-				{
-					foreach (List<Child> derivation in this.GetDerivations(production, dot - 1, start, end - 1))
-					{
-						derivation.Add(new Child(symbol, end - 1, end, false));
-						yield return derivation;
-					}
-				}
+				if (end > start && this._tokens[end - 1].Symbol == symbol)
+					lastChildren.Add(new Child(symbol, end - 1, end, false));
 			}
 			else if (this._sets[end].Completed.TryGetValue((NonTerminalSymbol)symbol, out origins))
 			{
 				foreach (int origin in origins)
 				{
-					if (origin < start || !this._sets[origin].Keys.Contains(previous))
-						continue;
+					if (origin >= start)
+						lastChildren.Add(new Child(symbol, origin, end, false));
+				}
+			}
 
-					foreach (List<Child> derivation in this.GetDerivations(production, dot - 1, start, origin))
-					{
-						derivation.Add(new Child(symbol, origin, end, false));
-						yield return derivation;
-					}
+			long previous = GetKey(production, dot - 1, start);
+			foreach (Child last in lastChildren)
+			{
+				if (!this._sets[last.Start].Keys.Contains(previous))
+					continue;
+
+				foreach (List<Child> derivation in this.GetDerivations(production, dot - 1, start, last.Start))
+				{
+					derivation.Add(last);
+					yield return derivation;
 				}
 			}
 		}
 
 		private SyntaxNode CreateNode(NonTerminalSymbol symbol, int start, int end, List<SyntaxNode> children)
 		{
-			return new SyntaxNode(symbol, this.GetOffset(start), this.GetOffset(end, start) - this.GetOffset(start), null, false, children);
+			return new SyntaxNode(symbol, this.GetOffset(start), this.GetLength(start, end), null, false, children);
 		}
 
 		/// <summary>
@@ -442,11 +447,11 @@ namespace Infragistics.Documents.Parsing
 		}
 
 		/// <summary>
-		/// Returns the offset in the text at which the tokens from start to end end.
+		/// Returns the length in the text of the tokens from start to end.
 		/// </summary>
-		private int GetOffset(int end, int start)
+		private int GetLength(int start, int end)
 		{
-			return end > start ? this._tokens[end - 1].End : this._tokens[start].Start;
+			return end > start ? this._tokens[end - 1].End - this._tokens[start].Start : 0;
 		}
 
 		#endregion // Syntax Tree
