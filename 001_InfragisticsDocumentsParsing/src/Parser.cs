@@ -32,11 +32,12 @@ namespace Infragistics.Documents.Parsing
 			this.Close(0);
 
 			bool recovering = false;
-			foreach (Token token in this._grammar.Lexer.Tokenize(text))
+			int takenLater = -1; // while recovering: the index of a later token that can be taken where the tokens are skipped, or -1
+			List<Token> tokens = new List<Token>(this._grammar.Lexer.Tokenize(text));
+			tokens.RemoveAll(token => (token.Symbol.Flags & TerminalFlags.Trivia) != 0);
+			for (int i = 0; i < tokens.Count; i++)
 			{
-				if ((token.Symbol.Flags & TerminalFlags.Trivia) != 0)
-					continue;
-
+				Token token = tokens[i];
 				int position = this._tokens.Count;
 				if (!this._sets[position].Waiting.ContainsKey(token.Symbol))
 				{
@@ -45,12 +46,18 @@ namespace Infragistics.Documents.Parsing
 
 					if ((token.Symbol.Flags & TerminalFlags.EndOfStream) != 0)
 					{
-						this.CompleteAtEnd(token);
+						this.RecoverBefore(token.Symbol);
 					}
 					else if (!this.AssumeMissingSymbol(position, token.Symbol))
 					{
-						recovering = true;
-						continue;
+						if (!recovering)
+							takenLater = tokens.FindIndex(i + 1, later => this.CanTake(position, later.Symbol));
+
+						if (takenLater >= 0 || !this.RecoverBefore(token.Symbol))
+						{
+							recovering = true;
+							continue;
+						}
 					}
 				}
 
@@ -200,9 +207,29 @@ namespace Infragistics.Documents.Parsing
 		}
 
 		/// <summary>
+		/// Returns whether the token can be taken at the position, at once or after one assumed missing symbol.
+		/// </summary>
+		private bool CanTake(int position, TerminalSymbol token)
+		{
+			return this._sets[position].Waiting.ContainsKey(token) || this.GetMissingSymbol(position, token) != null;
+		}
+
+		/// <summary>
 		/// Assumes one missing symbol, expected by an item in progress, after which the token can be taken.
 		/// </summary>
 		private bool AssumeMissingSymbol(int position, TerminalSymbol token)
+		{
+			Symbol missing = this.GetMissingSymbol(position, token);
+			if (missing != null)
+				this.AssumeMissingSymbol(position, missing);
+
+			return missing != null;
+		}
+
+		/// <summary>
+		/// Returns the missing symbol, expected by an item in progress, after which the token can be taken, or null.
+		/// </summary>
+		private Symbol GetMissingSymbol(int position, TerminalSymbol token)
 		{
 			Dictionary<long, int> parentCosts = new Dictionary<long, int>();
 			Symbol best = null;
@@ -216,11 +243,7 @@ namespace Infragistics.Documents.Parsing
 				}
 			}
 
-			if (best == null)
-				return false;
-
-			this.AssumeMissingSymbol(position, best);
-			return true;
+			return best;
 		}
 
 		private void AssumeMissingSymbol(int position, Symbol symbol)
@@ -237,45 +260,59 @@ namespace Infragistics.Documents.Parsing
 		}
 
 		/// <summary>
-		/// Assumes missing symbols until the end of the text can be taken, dropping the last tokens where no symbol may be assumed.
+		/// Assumes missing symbols until the token can be taken, first dropping the last tokens taken where no symbol may be assumed
+		/// (for the end of the text: where none may be assumed on the way to it); returns false, and changes nothing, where that fails.
 		/// </summary>
-		private void CompleteAtEnd(Token endOfStream)
+		private bool RecoverBefore(TerminalSymbol token)
 		{
-			while (true)
+			int position = this._tokens.Count;
+			EarleyItem best;
+			while (this.GetCheapestItem(position, token, out best) == Infinite)
 			{
-				int position = this._tokens.Count;
-				EarleySet set = this._sets[position];
-				if (set.Waiting.ContainsKey(endOfStream.Symbol))
-					return;
+				if (position == 0 || ((token.Flags & TerminalFlags.EndOfStream) == 0 && this._sets[position].Items.Exists(item => GetRecoverableSymbol(item) != null)))
+					return false;
 
-				Dictionary<long, int> parentCosts = new Dictionary<long, int>();
-				EarleyItem best = default(EarleyItem);
-				int bestCost = Infinite;
-				foreach (EarleyItem item in set.Items)
-				{
-					Symbol symbol = GetRecoverableSymbol(item);
-					if (symbol == null || symbol.IsNullable)
-						continue;
-
-					int cost = this.GetCost(position, item.Production, item.Dot, item.Origin, endOfStream.Symbol, parentCosts);
-					if (cost < bestCost || (cost == bestCost && cost < Infinite
-						&& (item.Origin > best.Origin || (item.Origin == best.Origin && symbol.Id < best.Next.Id))))
-					{
-						best = item;
-						bestCost = cost;
-					}
-				}
-
-				if (bestCost < Infinite)
-				{
-					this.AssumeMissingSymbol(position, best.Next);
-					continue;
-				}
-
-				this._missingSymbols.RemoveWhere(key => (int)key == position);
-				this._sets.RemoveAt(position);
-				this._tokens.RemoveAt(position - 1);
+				position--;
 			}
+
+			this._missingSymbols.RemoveWhere(key => (int)key > position);
+			this._sets.RemoveRange(position + 1, this._tokens.Count - position);
+			this._tokens.RemoveRange(position, this._tokens.Count - position);
+			while (this.GetCheapestItem(position, token, out best) > 0)
+				this.AssumeMissingSymbol(position, best.Next);
+
+			return true;
+		}
+
+		/// <summary>
+		/// Returns how many missing symbols must be assumed at the position before the token can be taken,
+		/// with the item in progress whose next symbol is the first of them.
+		/// </summary>
+		private int GetCheapestItem(int position, TerminalSymbol token, out EarleyItem best)
+		{
+			EarleySet set = this._sets[position];
+			best = default(EarleyItem);
+			if (set.Waiting.ContainsKey(token))
+				return 0;
+
+			Dictionary<long, int> parentCosts = new Dictionary<long, int>();
+			int bestCost = Infinite;
+			foreach (EarleyItem item in set.Items)
+			{
+				Symbol symbol = GetRecoverableSymbol(item);
+				if (symbol == null || symbol.IsNullable)
+					continue;
+
+				int cost = this.GetCost(position, item.Production, item.Dot, item.Origin, token, parentCosts);
+				if (cost < bestCost || (cost == bestCost && cost < Infinite
+					&& (item.Origin > best.Origin || (item.Origin == best.Origin && symbol.Id < best.Next.Id))))
+				{
+					best = item;
+					bestCost = cost;
+				}
+			}
+
+			return bestCost;
 		}
 
 		/// <summary>

@@ -197,11 +197,19 @@ namespace Infragistics.Documents.Parsing.Tests
 		[Fact]
 		public void SuppressedSymbolIsNeitherExpectedNorAssumed()
 		{
-			SyntaxTree tree = TSqlLanguage.Instance.Parse("SELECT TOP 5 WITH FROM t");
+			SyntaxTree tree = TSqlLanguage.Instance.Parse("SELECT TOP 5 WITH a FROM t SELECT b FROM u");
 
-			Assert.NotEmpty(tree.Errors);
-			Assert.All(tree.Errors, error => Assert.DoesNotContain("TIES", error.Message));
+			SyntaxError error = Assert.Single(tree.Errors);
+			Assert.Equal(18, error.Start);
+			Assert.DoesNotContain("TIES", error.Message);
 			Assert.DoesNotContain(Descendants(tree.RootNode), node => node.Symbol.Name == "TiesKeyword");
+			Assert.Equal(2, Descendants(tree.RootNode).Count(node => node.Symbol.Name == "SelectStatement"));
+			Assert.Contains(Descendants(tree.RootNode), node => node.Text == "u");
+
+			tree = TSqlLanguage.Instance.Parse("SELECT c FROM v WHERE d = 1 SELECT TOP 5 WITH ) SELECT b FROM u");
+
+			Assert.Equal(46, Assert.Single(tree.Errors).Start);
+			Assert.Equal(3, Descendants(tree.RootNode).Count(node => node.Symbol.Name == "SelectStatement"));
 		}
 
 		#endregion // Errors
