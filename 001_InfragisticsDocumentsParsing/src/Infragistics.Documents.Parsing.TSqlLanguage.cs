@@ -60,7 +60,7 @@ namespace Infragistics.Documents.Parsing
 				case @"ElseClause":
 				case @"StatementList":
 				case @"MethodSpecifier":
-					return (@"Statement");
+					return (GetString("ErrorAlias_Statement"));
 				case @"SelectStatement":
 				case @"_selectStatementContent":
 				case @"QueryParenthesis":

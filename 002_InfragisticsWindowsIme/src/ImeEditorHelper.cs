@@ -317,6 +317,7 @@ namespace Infragistics.Windows.Ime
 						resultChars = null;
 
 						combinedstring = new String(compositionChars);
+						this.ResolveCaretOffset(caretOffset, clauseCharsAttributes, combinedstring.Length);
 					}
 					else
 					{
@@ -447,6 +448,10 @@ namespace Infragistics.Windows.Ime
 				else
 				{
 					this._caretOffsetResolved = 1;
+
+					int insertOffset = this.CompositionStartOffset;
+					this.ImeEditor.InsertText(insertOffset, resultString, false, ImeClauseAdornmentStyle.None);
+					this.ImeEditor.SetSelection(insertOffset + this._caretOffsetResolved, 0);
 				}
 			}
 			finally
