@@ -109,8 +109,7 @@ namespace Infragistics.Windows.Ime
 			var rect = this.ImeEditor.PreferredCompositionWindowRect;
 			compositionForm.rcArea = ImeNativeWindowMethods.RECT.FromRectangle(rect);
 			compositionForm.ptCurrentPos = new ImeNativeWindowMethods.POINT((int)rect.Left, (int)rect.Top);
-			bool fSetCompositionRect = this.IsInputContextValid && ImeNativeWindowMethods.ImmSetCompositionWindow(this.GetInputContext(), ref compositionForm);
-			return fSetCompositionRect;
+			return this.IsInputContextValid && ImeNativeWindowMethods.ImmSetCompositionWindow(this.GetInputContext(), ref compositionForm);
 		}
 
 		internal void Dispose()
@@ -288,15 +287,14 @@ namespace Infragistics.Windows.Ime
 				// Resolve caret offset
 				this.ResolveCaretOffset(caretOffset, clauseCharsAttributes, combinedstring.Length);
 				bool compositionEnding = false;
-				IImeEditor ImeEditor = this.ImeEditor;
-				if (!ImeEditor.ImeEditorHelperState.IsInComposition)
+				if (!this.ImeEditor.ImeEditorHelperState.IsInComposition)
 				{
 					// Handle composition start
-					ImeEditor.OnCompositionStarting();
+					this.ImeEditor.OnCompositionStarting();
 
-					ImeEditor.ImeEditorHelperState.IsInComposition = true;
+					this.ImeEditor.ImeEditorHelperState.IsInComposition = true;
 
-					this._compositionStartOffset = ImeEditor.SelectionStart;
+					this._compositionStartOffset = this.ImeEditor.SelectionStart;
 				}
 				else if (resultChars != null)
 				{
@@ -309,9 +307,9 @@ namespace Infragistics.Windows.Ime
 
 						string resultStr = new String(resultChars);
 
-						ImeEditor.InsertText(this.CompositionStartOffset, resultStr, false, ImeClauseAdornmentStyle.None);
-						ImeEditor.OnCompositionEnding(false);
-						ImeEditor.OnCompositionStarting();
+						this.ImeEditor.InsertText(this.CompositionStartOffset, resultStr, false, ImeClauseAdornmentStyle.None);
+						this.ImeEditor.OnCompositionEnding(false);
+						this.ImeEditor.OnCompositionStarting();
 						this._compositionStartOffset += resultStr.Length;
 
 						resultChars = null;
@@ -372,7 +370,7 @@ namespace Infragistics.Windows.Ime
 						int curClauseLen = clauseOffsets[clauseIndex + 1] - clauseOffsets[clauseIndex];
 						var resultClauseString = resultCompositionStr.Substring(curClauseStartInIMEResult, curClauseLen);
 
-						ImeEditor.InsertText(curClauseIMECaretPos, resultClauseString, false, clauseStyle);
+						this.ImeEditor.InsertText(curClauseIMECaretPos, resultClauseString, false, clauseStyle);
 
 						displayedClauses[clauseIndex] = new ImeClauseInfo(resultClauseString, clauseStyle, curClauseIMECaretPos, curClauseLen);
 
@@ -382,18 +380,18 @@ namespace Infragistics.Windows.Ime
 					this._compositionLength = resultCompositionStr.Length;
 
 					var absoluteCaretOffset = this.CompositionStartOffset + this._caretOffsetResolved;
-					ImeEditor.SetSelection(absoluteCaretOffset, 0);
+					this.ImeEditor.SetSelection(absoluteCaretOffset, 0);
 					ImeDebugHelpers.WriteImeDebugMessage("====       ProcessCompositionAndResultStrings: Set caret offset.  CompStart: '" + this.CompositionStartOffset + "', caretOffsetResolved: '" + this._caretOffsetResolved + "'", this.ImeEditor.DebugId);
 
-					ImeEditor.ImeEditorHelperState.CurrentCompositionClauses = displayedClauses;
+					this.ImeEditor.ImeEditorHelperState.CurrentCompositionClauses = displayedClauses;
 				}
 				else if (combinedstring.Length > 0)
 				{
-					ImeEditor.InsertText(this.CompositionStartOffset, combinedstring, false, ImeClauseAdornmentStyle.None);
+					this.ImeEditor.InsertText(this.CompositionStartOffset, combinedstring, false, ImeClauseAdornmentStyle.None);
 					this._compositionLength = combinedstring.Length;
 
 					var absoluteCaretOffset = this.CompositionStartOffset + this._caretOffsetResolved;
-					ImeEditor.SetSelection(absoluteCaretOffset, 0);
+					this.ImeEditor.SetSelection(absoluteCaretOffset, 0);
 
 					if (combinedstring.Trim().Length == 0 )
 					{
@@ -405,7 +403,7 @@ namespace Infragistics.Windows.Ime
 
 					ImeDebugHelpers.WriteImeDebugMessage("====       ProcessCompositionAndResultStrings: Set caret offset to '" + absoluteCaretOffset + "'", this.ImeEditor.DebugId);
 				}
-				else if (ImeEditor.ImeEditorHelperState.IsInComposition)
+				else if (this.ImeEditor.ImeEditorHelperState.IsInComposition)
 				{
 					compositionEnding = true;
 					ImeDebugHelpers.WriteImeDebugMessage("====       ProcessCompositionAndResultStrings: Composition is ending!!  ('" + (resultChars == null) + "," + (compositionChars == null) + ", combinedstring: " + combinedstring + "'", this.ImeEditor.DebugId);
@@ -493,7 +491,7 @@ namespace Infragistics.Windows.Ime
 				return false;
 			}
 
-			if ((lParam.ToInt64() & (long)GCS_RESULTSTR) != (long)0)
+			if ((lParam.ToInt64() & GCS_RESULTSTR) != 0)
 			{
 				int resultLength = ImeNativeWindowMethods.ImmGetCompositionString(imc, GCS_RESULTSTR, IntPtr.Zero, 0);
 				if (resultLength > 0)
@@ -503,7 +501,7 @@ namespace Infragistics.Windows.Ime
 				}
 			}
 
-			if ((lParam.ToInt64() & GCS_COMPSTR) != (long)0)
+			if ((lParam.ToInt64() & GCS_COMPSTR) != 0)
 			{
 				// Get the composition string.
 				var compositionLength = ImeNativeWindowMethods.ImmGetCompositionString(imc, GCS_COMPSTR, IntPtr.Zero, 0);
@@ -512,17 +510,17 @@ namespace Infragistics.Windows.Ime
 					compositionChars = new char[compositionLength / Marshal.SizeOf(typeof(short))];
 					ImeNativeWindowMethods.ImmGetCompositionString(imc, GCS_COMPSTR, compositionChars, compositionLength);
 
-					if ((lParam.ToInt64() & GCS_CURSORPOS) != (long)0)
+					if ((lParam.ToInt64() & GCS_CURSORPOS) != 0)
 					{
 						caretOffset = ImeNativeWindowMethods.ImmGetCompositionString(imc, GCS_CURSORPOS, IntPtr.Zero, 0);
 					}
 
-					if ((lParam.ToInt64() & GCS_DELTASTART) != (long)0)
+					if ((lParam.ToInt64() & GCS_DELTASTART) != 0)
 					{
 						deltaStart = ImeNativeWindowMethods.ImmGetCompositionString(imc, GCS_DELTASTART, IntPtr.Zero, 0);
 					}
 
-					if ((lParam.ToInt64() & GCS_COMPCLAUSE) != (long)0)
+					if ((lParam.ToInt64() & GCS_COMPCLAUSE) != 0)
 					{
 						// requests back the clause information about our composition string
 						bufferLength = ImeNativeWindowMethods.ImmGetCompositionString(imc, GCS_COMPCLAUSE, IntPtr.Zero, 0);
@@ -534,7 +532,7 @@ namespace Infragistics.Windows.Ime
 					}
 
 					// Get the attribute for each character in the composition string.
-					if ((lParam.ToInt64() & GCS_COMPATTR) != (long)0)
+					if ((lParam.ToInt64() & GCS_COMPATTR) != 0)
 					{
 						bufferLength = ImeNativeWindowMethods.ImmGetCompositionString(imc, GCS_COMPATTR, IntPtr.Zero, 0);
 						if (bufferLength > 0)
